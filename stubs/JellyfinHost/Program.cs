@@ -101,16 +101,18 @@ public static class Host
         }
 
         var library = Substitute.For<ILibraryManager>();
-        library.GetItemList(Arg.Any<InternalItemsQuery>()).Returns(c => entries
-            .Where(p => p.Key is Video
-                && (c.Arg<InternalItemsQuery>().IncludeItemTypes is not { Length: > 0 } types || types.Contains(p.Key.GetBaseItemKind()))
-                && !(p.Value.Subtitles ?? []).Contains(c.Arg<InternalItemsQuery>().HasNoSubtitleTrackWithLanguage))
-            .Select(p => p.Key).ToList());
+        library.GetItemList(Arg.Any<InternalItemsQuery>()).Returns(c =>
+        {
+            var q = c.Arg<InternalItemsQuery>();
+            return entries.Where(p => p.Key is Video
+                && (q.IncludeItemTypes is not { Length: > 0 } types || types.Contains(p.Key.GetBaseItemKind()))
+                && !(p.Value.Subtitles ?? []).Contains(q.HasNoSubtitleTrackWithLanguage)).Select(p => p.Key).ToList();
+        });
         library.FindByPath(Arg.Any<string>(), Arg.Any<bool?>()).Returns(c => entries.Keys.FirstOrDefault(i => i.Path == c.Arg<string>()));
         library.GetItemById(Arg.Any<Guid>()).Returns(c => entries.Keys.FirstOrDefault(i => i.Id == c.Arg<Guid>()));
         library.GetCollectionFolders(Arg.Any<BaseItem>()).Returns(c => [new Folder { Name = entries[c.Arg<BaseItem>()].Library ?? "" }]);
         var mediaSources = Substitute.For<IMediaSourceManager>();
-        mediaSources.GetMediaStreams(Arg.Any<Guid>()).Returns(c => [new MediaStream { Type = MediaStreamType.Audio, Language = entries.First(p => p.Key.Id == c.Arg<Guid>()).Value.Audio }]);
+        mediaSources.GetMediaStreams(Arg.Any<Guid>()).Returns(c => [new MediaStream { Type = MediaStreamType.Audio, Language = entries[library.GetItemById(c.Arg<Guid>())].Audio }]);
         var encoder = Substitute.For<IMediaEncoder>();
         encoder.EncoderPath.Returns("ffmpeg");
         BaseItem.LibraryManager = library;

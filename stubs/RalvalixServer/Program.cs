@@ -44,7 +44,8 @@ public static class Stub
     private static IResult Search(HttpRequest r)
     {
         string? Q(string key) => r.Query[key].ToString() is { Length: > 0 } v ? v : null;
-        var title = Catalog.Select((e, i) => (e, i)).Where(x => x.e.Tier <= Tier(r)
+        var tier = Tier(r);
+        var title = Catalog.Select((e, i) => (e, i)).Where(x => x.e.Tier <= tier
             && (Q("imdb") == x.e.Imdb && x.e.Imdb != null || Q("tmdb") == x.e.Tmdb && x.e.Tmdb != null || Q("anime") == x.e.Anime && x.e.Anime != null)
             && (Q("season") ?? $"{x.e.Season}") == $"{x.e.Season}" && (Q("episode") ?? $"{x.e.Episode}") == $"{x.e.Episode}").ToList();
         var (lang, dual) = (Q("lang"), Q("dual"));
@@ -92,7 +93,7 @@ public static class Stub
         if (kind == Synced)
         {
             var wav = await Body(r);
-            var data = wav.AsSpan().IndexOf("data"u8) + 8;
+            var data = SamplesStart(wav);
             var sample = Enumerable.Range(0, (wav.Length - data) / 2).FirstOrDefault(i => Math.Abs((int)BitConverter.ToInt16(wav, data + (2 * i))) > 3276, -1);
             if (data < 44 || sample < 0) return Fail(400, Other, "No sound to sync to");
             var shift = TimeSpan.FromSeconds((double)sample / BitConverter.ToInt32(wav, 24)) - cues[0].Start;
@@ -120,7 +121,7 @@ public static class Stub
     {
         if (Refuse(r, 2) is { } refused) return refused;
         var wav = await Body(r);
-        var minutes = Math.Max(1, (int)Math.Ceiling((wav.Length - wav.AsSpan().IndexOf("data"u8) - 8) / 32000.0 / 60));
+        var minutes = Math.Max(1, (int)Math.Ceiling((wav.Length - SamplesStart(wav)) / 32000.0 / 60));
         var key = r.Headers["X-Api-Key"].ToString();
         var left = ProKeys[key];
         if (left < 1100 * minutes || !ProKeys.TryUpdate(key, left - (1100 * minutes), left)) return Fail(402, OutOfCredit, $"{left} credit left, {1100 * minutes} needed");
@@ -136,10 +137,15 @@ public static class Stub
 
     private static int Tier(HttpRequest r) => r.Headers["X-Api-Key"].ToString() is { Length: > 0 } key ? ProKeys.ContainsKey(key) ? 2 : 1 : 0;
 
-    private static IResult? Refuse(HttpRequest r, int tier) => Tier(r) >= tier ? null
-        : Tier(r) == 0 ? Fail(401, NoKey, "This needs a Ralvalix API key") : Fail(403, ProOnly, "This needs a Ralvalix Pro key");
+    private static IResult? Refuse(HttpRequest r, int needed)
+    {
+        var tier = Tier(r);
+        return tier >= needed ? null : tier == 0 ? Fail(401, NoKey, "This needs a Ralvalix API key") : Fail(403, ProOnly, "This needs a Ralvalix Pro key");
+    }
 
     private static IResult Fail(int status, RalvalixErrorKind kind, string message) => Results.Json(new { error = $"{kind}", message }, statusCode: status);
+
+    private static int SamplesStart(byte[] wav) => wav.AsSpan().IndexOf("data"u8) + 8;
 
     private static string Sign(string payload) => payload + "." + Base64Url.EncodeToString(HMACSHA256.HashData(Secret, Encoding.UTF8.GetBytes(payload)));
 

@@ -52,7 +52,7 @@ public sealed class RalvalixService(
             throw new RalvalixException(RalvalixErrorKind.BadLink, "Not a Ralvalix subtitle id");
         }
 
-        byte[]? audio = null;
+        byte[] audio = [];
         if (mode == RalvalixIdMode.Sync)
         {
             var languages = await probeAudioLanguages(parts[3], ct).ConfigureAwait(false);
@@ -63,7 +63,7 @@ public sealed class RalvalixService(
         var o = options();
         var d = await client.SendAsync<Download>(
             "download" + Query([("mode", mode), ("link", parts[1]), ("plain", o.Plain), ("maxLines", o.MaxLines), ("minDuration", o.MinDuration), ("stripSdh", o.StripSdh), ("clean", o.Clean)]),
-            audio ?? [],
+            audio,
             ct).ConfigureAwait(false);
         return new RalvalixDownload(Encoding.UTF8.GetBytes(d.Content), d.Format, d.Lang?.ToThree(), d.HearingImpaired, d.Note);
     }
