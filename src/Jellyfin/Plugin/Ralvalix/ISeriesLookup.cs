@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using MediaBrowser.Controller.Entities.TV;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Model.Entities;
 
@@ -37,10 +38,10 @@ internal sealed class LibrarySeriesLookup : ISeriesLookup
         }
 
         // The lookup reads only cached library metadata, with no remote call.
-        var series = (_library.FindByPath(mediaPath, false) as MediaBrowser.Controller.Entities.TV.Episode)?.Series;
+        var series = (_library.FindByPath(mediaPath, false) as Episode)?.Series;
         return (
-            series?.GetProviderId(MediaBrowser.Model.Entities.MetadataProvider.Imdb),
-            series?.GetProviderId(MediaBrowser.Model.Entities.MetadataProvider.Tmdb));
+            series?.GetProviderId(MetadataProvider.Imdb),
+            series?.GetProviderId(MetadataProvider.Tmdb));
     }
 
     public IEnumerable<KeyValuePair<string, string>>? SeriesProviderIds(string? mediaPath)
@@ -52,6 +53,6 @@ internal sealed class LibrarySeriesLookup : ISeriesLookup
 
         // Returns the series' cached provider ids as they stand. Null when the item is not an
         // episode or has no series.
-        return (_library.FindByPath(mediaPath, false) as MediaBrowser.Controller.Entities.TV.Episode)?.Series?.ProviderIds;
+        return (_library.FindByPath(mediaPath, false) as Episode)?.Series?.ProviderIds;
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using MediaBrowser.Common.Configuration;
@@ -28,7 +29,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
     /// <summary>
     /// Jellyfin identifies the plugin by this id, so it must stay fixed across builds.
     /// </summary>
-    public override System.Guid Id => System.Guid.Parse("95ada5f1-32c3-497e-8bd1-1133e1400845");
+    public override Guid Id => Guid.Parse("95ada5f1-32c3-497e-8bd1-1133e1400845");
 
     public override string Description =>
         "Subtitles from Ralvalix Subs: the free sources on any key, more with a Pro key.";

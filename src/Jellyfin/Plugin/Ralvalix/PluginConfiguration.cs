@@ -28,7 +28,7 @@ public class PluginConfiguration : BasePluginConfiguration
     public string TranscribeLanguages { get; set; } = "en";
 
     /// <summary>Comma-separated library names; empty = every library.</summary>
-    public System.String TranscribeLibraries { get; set; } = string.Empty;
+    public string TranscribeLibraries { get; set; } = string.Empty;
 
     /// <summary>Cap on videos per task run.</summary>
     public int TranscribeMaxItems { get; set; } = 5;
