@@ -115,9 +115,7 @@ public class TranscribeTask : IScheduledTask
                     if (libraries.Count > 0)
                     {
                         // Matches on collection folder name.
-                        var inLibraries = _library.GetCollectionFolders(video)
-                            .Any(f => libraries.Contains(f.Name));
-                        if (!inLibraries)
+                        if (!_library.GetCollectionFolders(video).Any(f => libraries.Contains(f.Name)))
                         {
                             continue;
                         }
