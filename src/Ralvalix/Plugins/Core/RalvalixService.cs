@@ -56,8 +56,8 @@ public sealed class RalvalixService(
         if (mode == RalvalixIdMode.Sync)
         {
             var languages = await probeAudioLanguages(parts[3], ct).ConfigureAwait(false);
-            var track = languages.Select((l, i) => (int?)(((string?)null).ToApi(l) == parts[2] ? i : null)).FirstOrDefault(i => i is not null);
-            audio = await extractAudio(parts[3], track, ct).ConfigureAwait(false);
+            var track = languages.Select(l => ((string?)null).ToApi(l)).ToList().IndexOf(parts[2]);
+            audio = await extractAudio(parts[3], track >= 0 ? track : null, ct).ConfigureAwait(false);
         }
 
         var o = options();
