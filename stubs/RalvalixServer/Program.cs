@@ -81,13 +81,13 @@ public static class Stub
         if (kind == Dual)
         {
             var other = Read(Catalog.First(t => (t.Imdb, t.Tmdb, t.Anime, t.Season, t.Episode, t.Lang) == (e.Imdb, e.Tmdb, e.Anime, e.Season, e.Episode, lang)).File);
-            cues.Zip(other, (c, o) => { c.Lines.AddRange(o.Lines); return 0; }).ToList();
+            foreach (var (c, o) in cues.Zip(other)) c.Lines.AddRange(o.Lines);
         }
 
         if (kind == Fix)
         {
             cues = cues.OrderBy(c => c.Start).ToList();
-            cues.Zip(cues.Skip(1), (c, next) => c.End = c.End > next.Start ? next.Start : c.End).ToList();
+            foreach (var (c, next) in cues.Zip(cues.Skip(1))) if (c.End > next.Start) c.End = next.Start;
         }
 
         if (kind == Synced)
@@ -122,9 +122,9 @@ public static class Stub
         if (Refuse(r, 2) is { } refused) return refused;
         var wav = await Body(r);
         var minutes = Math.Max(1, (int)Math.Ceiling((wav.Length - SamplesStart(wav)) / 32000.0 / 60));
-        var key = r.Headers["X-Api-Key"].ToString();
+        var (key, cost) = (r.Headers["X-Api-Key"].ToString(), 1100 * minutes);
         var left = ProKeys[key];
-        if (left < 1100 * minutes || !ProKeys.TryUpdate(key, left - (1100 * minutes), left)) return Fail(402, OutOfCredit, $"{left} credit left, {1100 * minutes} needed");
+        if (left < cost || !ProKeys.TryUpdate(key, left - cost, left)) return Fail(402, OutOfCredit, $"{left} credit left, {cost} needed");
         return Results.Json(r.Query["langs"].ToString().Split(',').Select(lang => new
         {
             lang,
