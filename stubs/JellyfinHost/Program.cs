@@ -112,7 +112,7 @@ public static class Host
         library.GetItemById(Arg.Any<Guid>()).Returns(c => entries.Keys.FirstOrDefault(i => i.Id == c.Arg<Guid>()));
         library.GetCollectionFolders(Arg.Any<BaseItem>()).Returns(c => [new Folder { Name = entries[c.Arg<BaseItem>()].Library ?? "" }]);
         var mediaSources = Substitute.For<IMediaSourceManager>();
-        mediaSources.GetMediaStreams(Arg.Any<Guid>()).Returns(c => [new MediaStream { Type = MediaStreamType.Audio, Language = entries[library.GetItemById(c.Arg<Guid>())].Audio }]);
+        mediaSources.GetMediaStreams(Arg.Any<Guid>()).Returns(c => [new MediaStream { Type = MediaStreamType.Audio, Language = entries[library.GetItemById(c.Arg<Guid>())!].Audio }]);
         var encoder = Substitute.For<IMediaEncoder>();
         encoder.EncoderPath.Returns("ffmpeg");
         BaseItem.LibraryManager = library;
